@@ -98,7 +98,7 @@ typedef struct { unsigned type, start, errorControl; WCHAR *path, *group; unsign
 
 int QueryServiceConfigW(Handle *h, ServiceConfig *out, unsigned size, unsigned *needed) {
   Config c; if (!read_config(h, &c)) return fail(1060);
-  *needed = (unsigned)(sizeof(ServiceConfig) + 2 * (widen(c.path, NULL) + widen(c.account, NULL) + widen(c.display, NULL) + 5));
+  *needed = (unsigned)(sizeof(ServiceConfig) + 2 * (widen(c.path, NULL) + widen(c.account, NULL) + widen(c.display, NULL) + 6));
   if (!out || size < *needed) return fail(122);
   WCHAR *p = (WCHAR *)(out + 1);
   out->type = c.type; out->start = c.start; out->errorControl = 1; out->tag = 0;
