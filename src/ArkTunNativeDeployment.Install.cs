@@ -220,6 +220,7 @@ public static partial class ArkTunNativeDeployment {
 
   private static bool FlatNativeCandidatesAbsent(string codeDir, string bootstrapDir) {
     foreach (Process process in Process.GetProcessesByName(ServiceName)) using (process) {
+      // A process whose image cannot be read counts as one in the flat folder.
       string folder = Path.GetDirectoryName(ImagePath(process.Id) ?? codeDir + Path.DirectorySeparatorChar);
       if (SamePath(folder, codeDir) || SamePath(folder, bootstrapDir)) return false;
     }
