@@ -97,15 +97,23 @@ public static partial class ArkTunNativeDeployment {
   /// manager's child, never the installer's, so it never passes.
   /// </summary>
   private static bool IsOwnedReadOnlyAuxiliary(int processId, string parentStage) {
-    IntPtr handle = OpenProcess(0x00001000, false, processId);
-    if (handle == IntPtr.Zero) return false;
-    try {
+    return QueryProcess(processId, false, handle => {
       ControlledProcessBasic basic;
       uint returned;
       if (NtQueryInformationProcess(handle, 0, out basic, (uint)Marshal.SizeOf(typeof(ControlledProcessBasic)), out returned) != 0 || basic.ParentId.ToInt64() != CurrentProcessId()) return false;
       lock (ownedAuxiliaries) ownedAuxiliaries.Add(new Dictionary<string, object> { { "pid", processId }, { "parentStage", parentStage } });
       return true;
-    } finally { CloseHandle(handle); }
+    });
+  }
+
+  /// <summary>
+  /// Runs the query on a limited-information handle of the process, or answers unavailable when
+  /// the process cannot be opened.
+  /// </summary>
+  private static T QueryProcess<T>(int processId, T unavailable, Func<IntPtr, T> query) {
+    IntPtr handle = OpenProcess(0x00001000, false, processId);
+    if (handle == IntPtr.Zero) return unavailable;
+    try { return query(handle); } finally { CloseHandle(handle); }
   }
 
   internal sealed class ShellInspection {
@@ -135,9 +143,7 @@ public static partial class ArkTunNativeDeployment {
     }
 
     private static string CommandLine(int processId) {
-      IntPtr handle = OpenProcess(0x00001000, false, processId);
-      if (handle == IntPtr.Zero) return null;
-      try {
+      return QueryProcess(processId, null, handle => {
         uint size;
         // ProcessCommandLineInformation (60): a UNICODE_STRING followed by its characters.
         NtQueryInformationProcess(handle, 60, IntPtr.Zero, 0, out size);
@@ -147,7 +153,7 @@ public static partial class ArkTunNativeDeployment {
           if (NtQueryInformationProcess(handle, 60, buffer, size, out size) != 0) return null;
           return Marshal.PtrToStringUni(Marshal.ReadIntPtr(buffer, IntPtr.Size), (ushort)Marshal.ReadInt16(buffer) / 2);
         } finally { Marshal.FreeHGlobal(buffer); }
-      } finally { CloseHandle(handle); }
+      });
     }
   }
 
@@ -220,21 +226,19 @@ public static partial class ArkTunNativeDeployment {
 
   private static bool FlatNativeCandidatesAbsent(string codeDir, string bootstrapDir) {
     foreach (Process process in Process.GetProcessesByName(ServiceName)) using (process) {
-      // A process whose image cannot be read counts as one in the flat folder.
-      string folder = Path.GetDirectoryName(ImagePath(process.Id) ?? codeDir + Path.DirectorySeparatorChar);
-      if (SamePath(folder, codeDir) || SamePath(folder, bootstrapDir)) return false;
+      // A process whose image cannot be read counts as a candidate.
+      string image = ImagePath(process.Id);
+      if (image == null || SamePath(Path.GetDirectoryName(image), codeDir) || SamePath(Path.GetDirectoryName(image), bootstrapDir)) return false;
     }
     return true;
   }
 
   private static string ImagePath(int processId) {
-    IntPtr handle = OpenProcess(0x00001000, false, processId);
-    if (handle == IntPtr.Zero) return null;
-    try {
+    return QueryProcess(processId, null, handle => {
       var image = new StringBuilder(32768);
       uint size = (uint)image.Capacity;
       return QueryFullProcessImageName(handle, 0, image, ref size) ? image.ToString() : null;
-    } finally { CloseHandle(handle); }
+    });
   }
 
   private static void RemoveRetiredProgramFiles(string codeDir, string bootstrapDir, string executable) {
