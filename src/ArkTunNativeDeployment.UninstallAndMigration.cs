@@ -59,9 +59,9 @@ public static partial class ArkTunNativeDeployment {
     FileSecurity acl = new FileSecurity();
     // Inheritance is cut and inherited rules are dropped, so only the rules added here apply.
     acl.SetAccessRuleProtection(true, false);
-    var system = new SecurityIdentifier("S-1-5-32-544");
-    acl.SetOwner(system);
-    foreach (var sid in new[] { system, new SecurityIdentifier("S-1-5-18") })
+    var administrators = new SecurityIdentifier("S-1-5-32-544");
+    acl.SetOwner(administrators);
+    foreach (var sid in new[] { administrators, new SecurityIdentifier("S-1-5-18") })
       acl.AddAccessRule(new FileSystemAccessRule(sid, FileSystemRights.FullControl, AccessControlType.Allow));
     // The user gets read access only; administrators and SYSTEM keep full control.
     acl.AddAccessRule(new FileSystemAccessRule(new SecurityIdentifier(userSid), FileSystemRights.ReadAndExecute, AccessControlType.Allow));
@@ -331,10 +331,10 @@ public static partial class ArkTunNativeDeployment {
       IntPtr service = OpenService(manager, serviceName, expectedCodeDir == null ? 0x0002u : 0x0003u);
       if (service == IntPtr.Zero) throw NativeError();
       try {
-        string path;
+        string currentDisplayName;
         // When an expected directory is given, the current start type is re-read and must match,
         // so recovery does not rewrite a service that changed in between.
-        if (expectedCodeDir != null && ReadTrustedServiceConfiguration(service, expectedCodeDir, ServiceExe, out path) != expectedStartType) throw new IOException("TUN_FLAT_MIGRATION_RECOVERY_UNCONFIRMED");
+        if (expectedCodeDir != null && ReadTrustedServiceConfiguration(service, expectedCodeDir, ServiceExe, out currentDisplayName) != expectedStartType) throw new IOException("TUN_FLAT_MIGRATION_RECOVERY_UNCONFIRMED");
         string newPath = newCodeDir == null ? null : "\"" + Path.Combine(newCodeDir, ServiceExe) + "\"";
         if (!ChangeServiceConfig(service, 0xFFFFFFFF, startType, 0xFFFFFFFF, newPath, null, IntPtr.Zero, null, null, null, displayName)) throw NativeError();
       } finally { CloseServiceHandle(service); }
@@ -384,10 +384,10 @@ public static partial class ArkTunNativeDeployment {
     }
     string legacyDir = ArkTunNativePaths.LegacyCodeDir;
     ArkTunNativeSecurity.AssertTrustedManifest(legacyDir);
-    string legacyPath;
-    uint legacyStart = ReadTrustedServiceRegistration(legacyDir, LegacyServiceName, LegacyServiceExe, out legacyPath);
-    bool legacyOriginal = legacyStart == checkpoint.StartType && legacyPath == checkpoint.DisplayName;
-    bool legacyDisabled = legacyStart == 4 && legacyPath == LegacyServiceName;
+    string legacyDisplayName;
+    uint legacyStart = ReadTrustedServiceRegistration(legacyDir, LegacyServiceName, LegacyServiceExe, out legacyDisplayName);
+    bool legacyOriginal = legacyStart == checkpoint.StartType && legacyDisplayName == checkpoint.DisplayName;
+    bool legacyDisabled = legacyStart == 4 && legacyDisplayName == LegacyServiceName;
     bool currentExists = ServiceInstalled(ServiceName);
     var idle = new NativeInstallationIdleProbe("installationControlledUpgrade");
     bool currentVerified = currentExists && CurrentMigrationDeploymentVerified(ArkTunNativeSecurity.Verify(codeDir, workDir, userSid, protocol, new Dictionary<string, string>()), protocol);
@@ -396,18 +396,18 @@ public static partial class ArkTunNativeDeployment {
     LegacyMigrationRecovery recovery = ClassifyLegacyMigration(legacyOriginal, legacyDisabled, legacyStopped, currentExists, currentVerified, currentStopped, checkpoint.HadCurrentRegistration);
     if (recovery == LegacyMigrationRecovery.Retire) { CompleteLegacyMigration(codeDir, !checkpoint.HadCurrentRegistration); return; }
     if (recovery == LegacyMigrationRecovery.Uncertain) throw new IOException("TUN_LEGACY_MIGRATION_RECOVERY_UNCONFIRMED");
-    string confirmedPath;
+    string confirmedDisplayName;
     // The legacy registration is read again so that it cannot have changed between classification
     // and restoring.
-    if (ReadTrustedServiceRegistration(legacyDir, LegacyServiceName, LegacyServiceExe, out confirmedPath) != legacyStart || confirmedPath != legacyPath) throw new IOException("TUN_LEGACY_MIGRATION_RECOVERY_UNCONFIRMED");
+    if (ReadTrustedServiceRegistration(legacyDir, LegacyServiceName, LegacyServiceExe, out confirmedDisplayName) != legacyStart || confirmedDisplayName != legacyDisplayName) throw new IOException("TUN_LEGACY_MIGRATION_RECOVERY_UNCONFIRMED");
     if (currentExists) {
       AssertServiceRegistration(codeDir);
       if (!ServiceIsStoppedOrAbsent(ServiceName) || !idle.HostCandidatesAbsent(ServiceName)) throw new IOException("TUN_LEGACY_MIGRATION_RECOVERY_UNCONFIRMED");
       RemoveService(ServiceName);
     }
     if (legacyDisabled && legacyStopped && !checkpoint.HadCurrentRegistration) RestoreLegacySharedRuntime(legacyDir, workDir);
-    // Start type and path are written back from the checkpoint only when they differ from the
-    // original.
+    // Start type and display name are written back from the checkpoint only when they differ from
+    // the original.
     if (!legacyOriginal) ConfigureService(LegacyServiceName, checkpoint.StartType, checkpoint.DisplayName);
     // The legacy service is restarted only if it was running at checkpoint time and is stopped
     // now.
