@@ -312,8 +312,8 @@ public static partial class ArkTunNativeDeployment {
     // The legacy service must be disabled (start type 4) and stopped, and no host process may
     // remain, before migration can retire it.
     if (ServiceInstalled(LegacyServiceName) && (AssertServiceRegistration(ArkTunNativePaths.LegacyCodeDir, LegacyServiceName, LegacyServiceExe) != 4 || !ServiceIsStoppedOrAbsent(LegacyServiceName))) throw new IOException("TUN_LEGACY_SERVICE_BUSY");
-    var idle = new NativeInstallationIdleProbe();
-    if (!idle.HostCandidatesAbsent(LegacyServiceName)) throw new IOException("TUN_LEGACY_SERVICE_BUSY");
+    var probe = new NativeInstallationIdleProbe();
+    if (!probe.HostCandidatesAbsent(LegacyServiceName)) throw new IOException("TUN_LEGACY_SERVICE_BUSY");
   }
 
   private static bool StoppedLegacyDeploymentEligible(Dictionary<string, object> result, int protocol) {
@@ -389,10 +389,10 @@ public static partial class ArkTunNativeDeployment {
     bool legacyOriginal = legacyStart == checkpoint.StartType && legacyDisplayName == checkpoint.DisplayName;
     bool legacyDisabled = legacyStart == 4 && legacyDisplayName == LegacyServiceName;
     bool currentExists = ServiceInstalled(ServiceName);
-    var idle = new NativeInstallationIdleProbe("installationControlledUpgrade");
+    var probe = new NativeInstallationIdleProbe("installationControlledUpgrade");
     bool currentVerified = currentExists && CurrentMigrationDeploymentVerified(ArkTunNativeSecurity.Verify(codeDir, workDir, userSid, protocol, new Dictionary<string, string>()), protocol);
-    bool legacyStopped = ServiceIsStoppedOrAbsent(LegacyServiceName) && idle.HostCandidatesAbsent(LegacyServiceName);
-    bool currentStopped = ServiceIsStoppedOrAbsent(ServiceName) && idle.HostCandidatesAbsent(ServiceName);
+    bool legacyStopped = ServiceIsStoppedOrAbsent(LegacyServiceName) && probe.HostCandidatesAbsent(LegacyServiceName);
+    bool currentStopped = ServiceIsStoppedOrAbsent(ServiceName) && probe.HostCandidatesAbsent(ServiceName);
     LegacyMigrationRecovery recovery = ClassifyLegacyMigration(legacyOriginal, legacyDisabled, legacyStopped, currentExists, currentVerified, currentStopped, checkpoint.HadCurrentRegistration);
     if (recovery == LegacyMigrationRecovery.Retire) { CompleteLegacyMigration(codeDir, !checkpoint.HadCurrentRegistration); return; }
     if (recovery == LegacyMigrationRecovery.Uncertain) throw new IOException("TUN_LEGACY_MIGRATION_RECOVERY_UNCONFIRMED");
@@ -402,7 +402,7 @@ public static partial class ArkTunNativeDeployment {
     if (ReadTrustedServiceRegistration(legacyDir, LegacyServiceName, LegacyServiceExe, out confirmedDisplayName) != legacyStart || confirmedDisplayName != legacyDisplayName) throw new IOException("TUN_LEGACY_MIGRATION_RECOVERY_UNCONFIRMED");
     if (currentExists) {
       AssertServiceRegistration(codeDir);
-      if (!ServiceIsStoppedOrAbsent(ServiceName) || !idle.HostCandidatesAbsent(ServiceName)) throw new IOException("TUN_LEGACY_MIGRATION_RECOVERY_UNCONFIRMED");
+      if (!ServiceIsStoppedOrAbsent(ServiceName) || !probe.HostCandidatesAbsent(ServiceName)) throw new IOException("TUN_LEGACY_MIGRATION_RECOVERY_UNCONFIRMED");
       RemoveService(ServiceName);
     }
     if (legacyDisabled && legacyStopped && !checkpoint.HadCurrentRegistration) RestoreLegacySharedRuntime(legacyDir, workDir);
@@ -454,10 +454,10 @@ public static partial class ArkTunNativeDeployment {
       bool hasCode = RetiredProgramFilesExist(codeDir, bootstrapDir);
       // Nothing is removed while the legacy service is still registered.
       if ((!hasWork && !hasCode) || ServiceInstalled(LegacyServiceName)) return;
-      var idle = new NativeInstallationIdleProbe("legacyArtifactCleanup");
-      if (!LegacyArtifactsIdle(workDir, idle)) return;
+      var probe = new NativeInstallationIdleProbe("legacyArtifactCleanup");
+      if (!LegacyArtifactsIdle(workDir, probe)) return;
       if (hasWork) {
-        TryRemoveLegacyArtifact("workspace", removal => RemoveLegacyWorkspace(ArkTunNativePaths.WorkDir, workDir, idle, removal));
+        TryRemoveLegacyArtifact("workspace", removal => RemoveLegacyWorkspace(ArkTunNativePaths.WorkDir, workDir, probe, removal));
       }
       if (hasCode) RemoveLegacyProgramFiles(codeDir, bootstrapDir);
     } catch (Exception) { Console.Error.WriteLine("TUN_LEGACY_ARTIFACT_CLEANUP_DEFERRED:idleProof"); }
@@ -479,8 +479,8 @@ public static partial class ArkTunNativeDeployment {
       // need them.
       if (HasPendingFlatMigration(current) || ArkTunNativeSecurity.ReadLegacyMigration(codeDir) != null) return;
       AssertServiceRegistration(current);
-      var idle = new NativeInstallationIdleProbe("flatArtifactCleanup");
-      if (!FlatNativeCandidatesAbsent(codeDir, bootstrapDir) || !InstallationShellCandidatesExcluded(idle)) return;
+      var probe = new NativeInstallationIdleProbe("flatArtifactCleanup");
+      if (!FlatNativeCandidatesAbsent(codeDir, bootstrapDir) || !InstallationShellCandidatesExcluded(probe)) return;
       RemoveRetiredFlatProgramFiles(codeDir, bootstrapDir);
     } catch (Exception) { Console.Error.WriteLine("TUN_LEGACY_ARTIFACT_CLEANUP_DEFERRED:flatIdleProof"); }
   }
