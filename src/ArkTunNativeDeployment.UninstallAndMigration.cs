@@ -70,8 +70,7 @@ public static partial class ArkTunNativeDeployment {
 
   private static void DeleteTunCodeFiles(string codeDir, string executable, Action<string> deleteCode) {
     foreach (string name in Allowed) {
-      string file = Path.Combine(codeDir, name == ServiceExe ? executable : name);
-      deleteCode(file);
+      deleteCode(Path.Combine(codeDir, name == ServiceExe ? executable : name));
     }
     // The manifest is deleted after the code files it lists.
     deleteCode(Path.Combine(codeDir, "trusted-files.json"));
@@ -137,9 +136,9 @@ public static partial class ArkTunNativeDeployment {
     diagnostic.Run("serviceRegistration", "untrustedDeployment", operations.AssertRegistration);
     diagnostic.Run("serviceIdentity", "identityMismatch", () => operations.BindIdentity((int)ResultValue(verified, "actualProtocol")));
     diagnostic.Run("hostIdleProof", "proofUnavailable", delegate() { var result = operations.IdleProof(); if (result != "idle") throw new ControlledUpgradeDeferredException(ControlledProofReason(result)); });
-    diagnostic.Run("preStopRecheck", "serviceChanged", delegate() { operations.RecheckBeforeStop(); });
-    diagnostic.Run("serviceStop", "stopFailed", delegate() { operations.Stop(); });
-    diagnostic.Run("postStopRecheck", "postStopBusy", delegate() { operations.AssertStopped(); });
+    diagnostic.Run("preStopRecheck", "serviceChanged", operations.RecheckBeforeStop);
+    diagnostic.Run("serviceStop", "stopFailed", operations.Stop);
+    diagnostic.Run("postStopRecheck", "postStopBusy", operations.AssertStopped);
     diagnostic.Complete(true);
     return null;
   }

@@ -23,7 +23,7 @@ public static partial class ArkTunNativeDeployment {
         /// Any exception from the probe is recorded as probeFailed regardless of the supplied
         /// reason. The duration is recorded on every path, including failure.
         /// </summary>
-        internal bool Check(string name, InstallationIdleReason blockedReason, string markerName, Func<bool> probe) { observed=true; var timer=System.Diagnostics.Stopwatch.StartNew(); try { if (!probe()) { statuses[name]="failed"; Block(blockedReason,name,markerName); return false; } statuses[name]="success"; return true; } catch (Exception) { statuses[name]="failed"; Block(InstallationIdleReason.probeFailed,name,markerName); return false; } finally { durations[name]=timer.ElapsedMilliseconds; } }
+        internal bool Check(string name, InstallationIdleReason blockedReason, string markerName, Func<bool> probe) { observed=true; var timer=Stopwatch.StartNew(); try { if (!probe()) { statuses[name]="failed"; Block(blockedReason,name,markerName); return false; } statuses[name]="success"; return true; } catch (Exception) { statuses[name]="failed"; Block(InstallationIdleReason.probeFailed,name,markerName); return false; } finally { durations[name]=timer.ElapsedMilliseconds; } }
         internal void Complete() { reason = InstallationIdleReason.idle; stage="completed"; marker=null; }
         /// <summary>
         /// Idle fields appear only after a check or block has run. Controlled-upgrade and preflight
