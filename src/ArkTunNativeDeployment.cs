@@ -3,13 +3,9 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Runtime.InteropServices;
-using System.ServiceProcess;
 using System.Security.Cryptography;
-using System.Security.AccessControl;
-using System.Security.Principal;
 using System.Text;
 using System.Web.Script.Serialization;
-using System.Management;
 
 public static partial class ArkTunNativeDeployment {
     internal sealed partial class InstallationIdleDiagnostic {
