@@ -40,7 +40,7 @@ public static partial class ArkTunNativeDeployment {
   internal static string Full(string path) { return Path.GetFullPath(path); }
   internal static bool SamePath(string left, string right) { return left != null && right != null && string.Equals(Full(left).TrimEnd(Path.DirectorySeparatorChar), Full(right).TrimEnd(Path.DirectorySeparatorChar), StringComparison.OrdinalIgnoreCase); }
   internal static object ResultValue(Dictionary<string, object> result, string key) { object value; return result != null && result.TryGetValue(key, out value) ? value : null; }
-  private static Win32Exception NativeError() { return new Win32Exception(Marshal.GetLastWin32Error()); }
+  internal static Win32Exception NativeError() { return new Win32Exception(Marshal.GetLastWin32Error()); }
 
   private static void RequireAdministrator() {
     using (WindowsIdentity identity = WindowsIdentity.GetCurrent())

@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.ComponentModel;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
@@ -152,7 +151,7 @@ internal static class ArkTunRuntimeIO {
 
   internal static void ApplyAcl(string root, string path, byte[] descriptor) {
     // OWNER_SECURITY_INFORMATION | DACL_SECURITY_INFORMATION | PROTECTED_DACL_SECURITY_INFORMATION
-    if (!SetFileSecurity(Inside(root, path), 0x80000005, descriptor)) throw new Win32Exception(Marshal.GetLastWin32Error());
+    if (!SetFileSecurity(Inside(root, path), 0x80000005, descriptor)) throw ArkTunNativeDeployment.NativeError();
   }
 }
 
